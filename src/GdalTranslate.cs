@@ -27,7 +27,7 @@ namespace GDAL
 
         private static string GdalTranslatePath
         {
-            get { return Path.Combine(AssemblyDirectory, @"GDAL\gdal_translate.exe"); }
+            get { return Path.Combine(AssemblyDirectory, "GDAL", "gdal_translate.exe"); }
         }
 
         private const int TimeOutMilliseconds = 30000;
