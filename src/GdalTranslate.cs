@@ -77,10 +77,12 @@ namespace GDAL
             };
             var p = new Process() { StartInfo = startInfo };
             p.Start();
-            // On timeout the process is left running and the exception leaves it in place; only
-            // the wait is bounded to thirty seconds.
+            // On timeout the process is killed before the exception is thrown; the wait is
+            // bounded to thirty seconds.
             if (!p.WaitForExit(TimeOutMilliseconds))
             {
+                p.Kill();
+                p.WaitForExit();
                 throw new GdalException("The call to gdal_translate took too long time.");
             }
 

@@ -74,5 +74,15 @@ namespace GDAL.Tests
             var e = Assert.Throws<GdalException>(() => GdalTranslate.Translate(input, Path.Combine(dir, "out.tif"), 0, 1, 1, 0));
             Assert.Contains("Error code: 1", e.Message);
         }
+
+        [Fact]
+        public void TranslateStopsGdalTranslateWhenItTakesTooLong()
+        {
+            // gdal_translate waits on a named pipe that nothing writes to, as on a slow source.
+            string input = Path.Combine(dir, "input.xyz");
+            Process.Start("mkfifo", input).WaitForExit();
+            Assert.Throws<GdalException>(() => GdalTranslate.Translate(input, Path.Combine(dir, "out.tif"), 0, 1, 1, 0));
+            Assert.Empty(Process.GetProcessesByName("gdal_translate.exe"));
+        }
     }
 }
