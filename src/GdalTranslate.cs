@@ -75,7 +75,7 @@ namespace GDAL
                 FileName = GdalTranslatePath,
                 Arguments = args
             };
-            var p = new Process() { StartInfo = startInfo };
+            using var p = new Process() { StartInfo = startInfo };
             p.Start();
             // On timeout the process is killed before the exception is thrown; the wait is
             // bounded to thirty seconds.
