@@ -65,8 +65,8 @@ namespace GDAL
                           QuoteFileName(inputImageFile) + " " +
                           QuoteFileName(outputGeoTiffFile);
 
-            // Standard output is redirected but never read, so a tool that writes more than the
-            // pipe buffer holds could block until the timeout.
+            // Standard output is redirected and read in the background, so a tool that writes more
+            // than the pipe buffer holds does not block.
             var startInfo = new ProcessStartInfo()
             {
                 CreateNoWindow = true,
@@ -77,6 +77,7 @@ namespace GDAL
             };
             using var p = new Process() { StartInfo = startInfo };
             p.Start();
+            p.BeginOutputReadLine();
             // On timeout the process is killed before the exception is thrown; the wait is
             // bounded to thirty seconds.
             if (!p.WaitForExit(TimeOutMilliseconds))
